@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
+using Rhino;
+using Rhino.Commands;
+using Rhino.Display;
+using Rhino.Geometry;
+using Rhino.PlugIns;
+using RhinoHost;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SollaVo.Tests
+{
+    // Each test loads SollaVo through the stand-in host, as Rhino would, and talks to it as Valdedor through the
+    // app stand-in's request lines; what the app stand-in says comes back in Said.
+    public class SollaVoTests : IDisposable
+    {
+        static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+        readonly List<string> Said = new List<string>();
+        readonly PlugIn plugIn;
+
+        static RhinoDoc Doc { get { return RhinoDoc.ActiveDoc; } }
+        static RhinoViewport Viewport { get { return Doc.Views.ActiveView.ActiveViewport; } }
+        static MostRecentCommandDescription[] Recent { get { return Command.GetMostRecentCommands(); } }
+        static int Selected { get { return Doc.Objects.GetSelectedObjects(false, false).Count(); } }
+
+        public SollaVoTests()
+        {
+            plugIn = Host.Load(Path.Combine(Bin, "SollaVo.dll"), Said.Add);
+        }
+
+        public void Dispose()
+        {
+            Host.Shutdown(plugIn);
+        }
+
+        List<string> Type(params string[] lines)
+        {
+            Said.Clear();
+            foreach (string line in lines)
+            {
+                Host.Type(line);
+            }
+            return Said.ToList();
+        }
+
+        static string Item(string title, string actionCode, string domain = "", int isDefault = 0)
+        {
+            return string.Format("deliverActionItem title=\"{0}\" description=\"\" actionCode=\"{1}\" domain=\"{2}\" default={3}", title, actionCode, domain, isDefault);
+        }
+
+        static void AssertClose(Point3d expected, Point3d actual)
+        {
+            Assert.Equal(expected.X, actual.X, 6);
+            Assert.Equal(expected.Y, actual.Y, 6);
+            Assert.Equal(expected.Z, actual.Z, 6);
+        }
+
+        static string SourceFolder([CallerFilePath] string file = "")
+        {
+            return Path.GetDirectoryName(Path.GetDirectoryName(file));
+        }
+
+        [Fact]
+        public void LoadingRegistersNameMenusActionItemsAndStarts()
+        {
+            string menu = File.ReadAllText(Path.Combine(SourceFolder(), "src/repos/ValdedorSDK-GrasshopperPlugin3DControlLibrary/Resources/rhino_menu.json"));
+            Assert.Equal(new[] { "Construct", "setPluginName rhino5", "setWillHandleScreenshots", "registerMenuJSON " + menu }, Said.Take(4));
+            Assert.StartsWith("deliverDefaultActionItemSet title=\"Rhino 5 Basic\" description=\"Default Rhino 5 menu\" domain=\"rhino5\" items=[{", Said[4]);
+            Assert.Equal(8, Regex.Matches(Said[4], "\"title\":").Count);
+            Assert.Equal(Item("Circle", "CIRCLE", "rhino5", 1), Said[5]);
+            Assert.All(Said.Skip(5).Take(16), item => Assert.Matches("^deliverActionItem .* domain=\"rhino5\" default=1$", item));
+            Assert.Equal(Item("Plane", "PLANE", "rhino5", 1), Said[20]);
+            Assert.Equal(new[] { "startPlugin rhino5" }, Said.Skip(21));
+        }
+
+        [Fact]
+        public void ShutdownReleasesTheCore()
+        {
+            Said.Clear();
+            Host.Shutdown(plugIn);
+            Assert.Equal(new[] { "Release rhino5" }, Said);
+            Assert.Equal(new[] { "pan: no plug-in is started" }, Type("pan 1 1"));
+        }
+
+        // The host started as Rhino would, without LD_LIBRARY_PATH: first with no library to be found, then with
+        // the library in the install directory that Valdedor's settings file names.
+        [Fact]
+        public void LibraryIsLookedUpInValdedorsInstallDirectoryElseTheLoadDeliversNothing()
+        {
+            string home = Path.Combine(Path.GetTempPath(), "SollaVoHome" + Guid.NewGuid().ToString("N"));
+            string errors;
+            Directory.CreateDirectory(home);
+            Assert.Equal("SollaVoPlugIn loaded: Success" + Environment.NewLine, StartHost(home, out errors));
+            Assert.Contains("ValdedorSDK could not load ValdedorSDK.dylib", errors);
+
+            string install = Path.Combine(home, "Valdedor.app");
+            string settings = Path.Combine(home, "Library/Application Support/Valdedor");
+            Directory.CreateDirectory(Path.Combine(install, "Contents/MacOS"));
+            Directory.CreateDirectory(settings);
+            Process.Start("ln", string.Format("-s \"{0}\" \"{1}\"", Path.Combine(Bin, "ValdedorSDK.dylib"), Path.Combine(install, "Contents/MacOS/ValdedorSDK.dylib"))).WaitForExit();
+            File.WriteAllText(Path.Combine(settings, "com.ixsalin.Valdedor.plist"), "<plist><dict><key>Server</key><dict>"
+                + "<key>__ValdedorSettingsRegistryImplMac__values</key><dict><key>InstallDirectory</key><string>" + install
+                + "</string></dict></dict></dict></plist>");
+            string output = StartHost(home, out errors);
+            Assert.StartsWith("Construct" + Environment.NewLine + "setPluginName rhino5", output);
+            Assert.EndsWith("Release rhino5" + Environment.NewLine, output);
+            Assert.Equal("", errors);
+            Directory.Delete(home, true);
+        }
+
+        static string StartHost(string home, out string errors)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("mono", "RhinoHost.exe SollaVo.dll")
+            {
+                WorkingDirectory = Bin,
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            start.EnvironmentVariables.Remove("LD_LIBRARY_PATH");
+            start.EnvironmentVariables["HOME"] = home;
+            using (Process host = Process.Start(start))
+            {
+                host.StandardInput.Close();
+                string output = host.StandardOutput.ReadToEnd();
+                errors = host.StandardError.ReadToEnd();
+                host.WaitForExit();
+                return output;
+            }
+        }
+    }
+}
