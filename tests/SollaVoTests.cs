@@ -116,6 +116,128 @@ namespace SollaVo.Tests
             Directory.Delete(home, true);
         }
 
+        [Fact]
+        public void PanMovesCameraAndTargetAlongTheCameraAxes()
+        {
+            Point3d camera = Viewport.CameraLocation, target = Viewport.CameraTarget;
+            Vector3d move = Viewport.CameraX * 0.05 + Viewport.CameraY * 0.02;
+            Assert.Equal(new[] { "pan 50 -20 -> true" }, Type("pan 50 -20"));
+            AssertClose(camera + move, Viewport.CameraLocation);
+            AssertClose(target + move, Viewport.CameraTarget);
+        }
+
+        [Fact]
+        public void ZoomMovesThePerspectiveCameraAndMagnifiesAParallelView()
+        {
+            Type("view perspective");
+            Point3d target = Viewport.CameraTarget;
+            double distance = Viewport.CameraLocation.DistanceTo(target);
+            Assert.Equal(new[] { "zoom 10500000 -> true" }, Type("zoom 10500000"));
+            Assert.Equal(distance * 0.8, Viewport.CameraLocation.DistanceTo(target), 6);
+            Type("zoom 9500000");
+            Assert.Equal(distance * 0.8 * 1.2, Viewport.CameraLocation.DistanceTo(target), 6);
+            Type("zoom 20000000");
+            Assert.Equal(distance * 0.8 * 1.2 * 0.6, Viewport.CameraLocation.DistanceTo(target), 6);
+
+            Type("view top");
+            Point3d camera = Viewport.CameraLocation;
+            double magnification = Viewport.Magnification;
+            Type("zoom 10500000");
+            Assert.InRange(Viewport.Magnification / magnification, 1.24, 1.26); // the target point's height is a whole pixel
+            AssertClose(camera, Viewport.CameraLocation);
+        }
+
+        [Fact]
+        public void OrbitTurnsTheCameraAboutTheTarget()
+        {
+            Type("view perspective");
+            Point3d target = Viewport.CameraTarget;
+            Vector3d before = Viewport.CameraLocation - target;
+            Assert.Equal(new[] { "orbit 30 10 -> true" }, Type("orbit 30 10"));
+            Vector3d after = Viewport.CameraLocation - target;
+            AssertClose(target, Viewport.CameraTarget);
+            Assert.Equal(Math.Atan2(before.Y, before.X) - 30 * Math.PI / 3600, Math.Atan2(after.Y, after.X), 6);
+            Assert.Equal(Elevation(before) + 10 * Math.PI / 3600, Elevation(after), 6);
+        }
+
+        static double Elevation(Vector3d v)
+        {
+            return Math.Atan2(v.Z, Math.Sqrt(v.X * v.X + v.Y * v.Y));
+        }
+
+        [Fact]
+        public void ViewSwitchSetsTheProjectionOrZoomsToTheObjects()
+        {
+            Type("_Point 1,2,3", "_Point -4,0,2");
+            Point3d center = Doc.Objects.BoundingBox.Center;
+            var parallel = new[] { ("top", DefinedViewportProjection.Top), ("left", DefinedViewportProjection.Left),
+                ("right", DefinedViewportProjection.Right), ("front", DefinedViewportProjection.Front), ("back", DefinedViewportProjection.Back) };
+            foreach (var (type, projection) in parallel)
+            {
+                Assert.Equal(new[] { "view " + type + " -> true" }, Type("view " + type));
+                Assert.Equal(projection, Viewport.Projection);
+                Assert.True(Viewport.IsParallelProjection);
+            }
+
+            Type("pan 500 500", "view perspective");
+            Assert.Equal(DefinedViewportProjection.Perspective, Viewport.Projection);
+            Assert.False(Viewport.IsParallelProjection);
+            AssertClose(center, Viewport.CameraTarget);
+
+            Type("view top", "pan 500 500", "view extents");
+            Assert.Equal(DefinedViewportProjection.Top, Viewport.Projection);
+            AssertClose(center, Viewport.CameraTarget);
+
+            Point3d camera = Viewport.CameraLocation;
+            Assert.Equal(new[] { "view bottom -> true" }, Type("view bottom"));
+            Assert.Equal(DefinedViewportProjection.Top, Viewport.Projection);
+            AssertClose(camera, Viewport.CameraLocation);
+        }
+
+        [Fact]
+        public void DimensionsHandBackTheScreenRectangleAndKeepTheSelection()
+        {
+            Type("_Point 1,2,3");
+            int selected = Selected, selectedAtCancel = -1;
+            EventHandler<CommandEventArgs> atCancel = (sender, args) => selectedAtCancel = Selected;
+            Command.EndCommand += atCancel;
+            try
+            {
+                Assert.Equal("dimensions -> true x=100 y=80 width=900 height=600", Type("dimensions").Last());
+            }
+            finally
+            {
+                Command.EndCommand -= atCancel;
+            }
+            Assert.Equal("_Cancel", Recent.Last().Macro);
+            Assert.Equal(0, selectedAtCancel);
+            Assert.Equal(selected, Selected);
+        }
+
+        [Fact]
+        public void ScreenshotDeliversThePreviewWithACenteredRectangleOrNothingWithoutAView()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "RhinoRender.bmp");
+            List<string> said = Type("screenshot 640 480 90");
+            Assert.Matches("^deliverScreenshot2 request=\\d+ file=\"" + Regex.Escape(file) + "\" \\(exists, \\d+ bytes\\) compressable=1 rect=150,80 800x600$", said[0]);
+            Assert.Equal(new[] { "screenshot 640x480 quality 90 -> true" }, said.Skip(1));
+            using (Image image = Image.FromFile(file))
+            {
+                Assert.Equal(new Size(640, 480), image.Size);
+            }
+
+            RhinoView view = Doc.Views.ActiveView;
+            Doc.Views.ActiveView = null;
+            try
+            {
+                Assert.Equal(new[] { "screenshot 640x480 quality 90 -> false" }, Type("screenshot 640 480 90"));
+            }
+            finally
+            {
+                Doc.Views.ActiveView = view;
+            }
+        }
+
         static string StartHost(string home, out string errors)
         {
             ProcessStartInfo start = new ProcessStartInfo("mono", "RhinoHost.exe SollaVo.dll")
