@@ -238,6 +238,43 @@ namespace SollaVo.Tests
             }
         }
 
+        [Fact]
+        public void MenuOperationZeroRunsTheCommandOthersRunNothing()
+        {
+            Assert.Equal(new[] { Item("Circle", "CIRCLE"), "menu 0 _Circle -> true" }, Type("menu 0 _Circle Circle"));
+            Assert.Equal("_Circle", Recent.Last().Macro);
+            int recent = Recent.Length;
+            Assert.Equal(new[] { "menu 1 _Circle -> true" }, Type("menu 1 _Circle Circle"));
+            Assert.Equal(recent, Recent.Length);
+        }
+
+        [Fact]
+        public void ActionItemsOfThePluginDomainRunOthersRunNothing()
+        {
+            Assert.Equal(new[] { Item("CIRCLE", "CIRCLE"), "action rhino5 CIRCLE -> true" }, Type("action rhino5 CIRCLE"));
+            Assert.Equal("CIRCLE", Recent.Last().Macro);
+            int recent = Recent.Length;
+            Assert.Equal(new[] { "action system 7:27:escape -> true" }, Type("action system 7:27:escape"));
+            Assert.Equal(recent, Recent.Length);
+        }
+
+        [Fact]
+        public void CommandsThatEndGoBackAsActionItemsOnce()
+        {
+            Assert.Equal(new[] { Item("Rectangle", "RECTANGLE _3POINT"), Item("Line", "LINE") }, Type("! _Rectangle _3Point", "_Line", "_Line"));
+        }
+
+        [Theory]
+        [InlineData("! _Rectangle _3Point", "Rectangle", "RECTANGLE _3POINT")]
+        [InlineData("'_Zoom", "Zoom", "ZOOM")]
+        [InlineData("_Line", "Line", "LINE")]
+        [InlineData("!Circle", "Circle", "CIRCLE")]
+        [InlineData("Box", "Box", "BOX")]
+        public void ActionCodeIsTheMacroWithoutItsPrefix(string macro, string title, string actionCode)
+        {
+            Assert.Equal(new[] { Item(title, actionCode) }, Type(macro));
+        }
+
         static string StartHost(string home, out string errors)
         {
             ProcessStartInfo start = new ProcessStartInfo("mono", "RhinoHost.exe SollaVo.dll")
