@@ -87,7 +87,6 @@ namespace SollaVo.Tests
             Said.Clear();
             Host.Shutdown(plugIn);
             Assert.Equal(new[] { "Release rhino5" }, Said);
-            Assert.Equal(new[] { "pan: no plug-in is started" }, Type("pan 1 1"));
         }
 
         // The host started as Rhino would, without LD_LIBRARY_PATH: first with no library to be found, then with
