@@ -75,6 +75,7 @@ namespace SollaVo.Tests
             Assert.Equal(new[] { "Construct", "setPluginName rhino5", "setWillHandleScreenshots", "registerMenuJSON " + menu }, Said.Take(4));
             Assert.StartsWith("deliverDefaultActionItemSet title=\"Rhino 5 Basic\" description=\"Default Rhino 5 menu\" domain=\"rhino5\" items=[{", Said[4]);
             Assert.Equal(8, Regex.Matches(Said[4], "\"title\":").Count);
+            Assert.Contains("{\"title\":\"Control\",\"description\":\"\",\"actionCode\":\"9:0:control\",\"domain\":\"system\"}", Said[4]);
             Assert.Equal(Item("Circle", "CIRCLE", "rhino5", 1), Said[5]);
             Assert.All(Said.Skip(5).Take(16), item => Assert.Matches("^deliverActionItem .* domain=\"rhino5\" default=1$", item));
             Assert.Equal(Item("Plane", "PLANE", "rhino5", 1), Said[20]);

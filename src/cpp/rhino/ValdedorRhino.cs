@@ -63,7 +63,7 @@ namespace IxsaLin
             List<LocalActionItem> defaultItemList = new List<LocalActionItem>();
 
             defaultItemList.Add(new LocalActionItem("Redo", string.Empty, "REDO", pluginDomain, false));
-            defaultItemList.Add(new LocalActionItem("Control", string.Empty, "9:0,control", systemDomain, false));
+            defaultItemList.Add(new LocalActionItem("Control", string.Empty, "9:0:control", systemDomain, false));
             defaultItemList.Add(new LocalActionItem("Space", string.Empty, "7:32:space", systemDomain, false));
             defaultItemList.Add(new LocalActionItem("Shift", string.Empty, "9:0:shift", systemDomain, false));
             defaultItemList.Add(new LocalActionItem("Undo", string.Empty, "UNDO", pluginDomain, false));
