@@ -332,7 +332,7 @@ namespace IxsaLin
             uint updatedWidth =  (uint)(ratioOfInterest * screenshotHeight) ;
             uint updatedHeight = screenshotHeight;
             double centerX = screenshotTopLeftX + screenshotWidth / 2.0;
-            screenshotTopLeftX = (uint)(centerX - updatedWidth / 2.0);
+            screenshotTopLeftX = (uint)Math.Max(0, centerX - updatedWidth / 2.0);
 
             DeliverScreenshot2(request, savePath, true, screenshotTopLeftX, screenshotTopLeftY, updatedWidth, updatedHeight);
 
