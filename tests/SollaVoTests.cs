@@ -71,7 +71,7 @@ namespace SollaVo.Tests
         [Fact]
         public void LoadingRegistersNameMenusActionItemsAndStarts()
         {
-            string menu = File.ReadAllText(Path.Combine(SourceFolder(), "src/repos/ValdedorSDK-GrasshopperPlugin3DControlLibrary/Resources/rhino_menu.json"));
+            string menu = File.ReadAllText(Path.Combine(SourceFolder(), "src/Resources/rhino_menu.json"));
             Assert.Equal(new[] { "Construct", "setPluginName rhino5", "setWillHandleScreenshots", "registerMenuJSON " + menu }, Said.Take(4));
             Assert.StartsWith("deliverDefaultActionItemSet title=\"Rhino 5 Basic\" description=\"Default Rhino 5 menu\" domain=\"rhino5\" items=[{", Said[4]);
             Assert.Equal(8, Regex.Matches(Said[4], "\"title\":").Count);
