@@ -351,7 +351,7 @@ namespace IxsaLin.ValdedorSDK
     {
       if (disposing && pDLL != IntPtr.Zero)
       {
-        IntPtr localDLLCopy = localDLLCopy = pDLL;
+        IntPtr localDLLCopy = pDLL;
 
         pDLL = IntPtr.Zero;
 
