@@ -247,16 +247,16 @@ namespace IxsaLin.ValdedorSDK
             if (command != IntPtr.Zero)
             {
                 int cmdSize = (int)command_size.ToUInt64();
-                byte[] testSerializedBytes = new byte[cmdSize];
-                Marshal.Copy(command, testSerializedBytes, 0, cmdSize);
-                theCommand = utf8.GetString(testSerializedBytes);
+                byte[] commandBytes = new byte[cmdSize];
+                Marshal.Copy(command, commandBytes, 0, cmdSize);
+                theCommand = utf8.GetString(commandBytes);
             }
             if(label != IntPtr.Zero)
             {
                 int labelSize = (int)label_size.ToUInt64();
-                byte[] testSerializedBytes = new byte[labelSize];
-                Marshal.Copy(label, testSerializedBytes, 0, labelSize);
-                theLabel = utf8.GetString(testSerializedBytes);
+                byte[] labelBytes = new byte[labelSize];
+                Marshal.Copy(label, labelBytes, 0, labelSize);
+                theLabel = utf8.GetString(labelBytes);
             }
             return HandleMenuOperation(opcode, theCommand, theLabel);
         }
@@ -271,17 +271,17 @@ namespace IxsaLin.ValdedorSDK
             Encoding utf8 = Encoding.UTF8;
             if (domain != IntPtr.Zero)
             {
-                int cmdSize = (int)domain_size.ToUInt64();
-                byte[] testSerializedBytes = new byte[cmdSize];
-                Marshal.Copy(domain, testSerializedBytes, 0, cmdSize);
-                theDomain = utf8.GetString(testSerializedBytes);
+                int domainSize = (int)domain_size.ToUInt64();
+                byte[] domainBytes = new byte[domainSize];
+                Marshal.Copy(domain, domainBytes, 0, domainSize);
+                theDomain = utf8.GetString(domainBytes);
             }
             if (actionItem != IntPtr.Zero)
             {
-                int labelSize = (int)actionItem_size.ToUInt64();
-                byte[] testSerializedBytes = new byte[labelSize];
-                Marshal.Copy(actionItem, testSerializedBytes, 0, labelSize);
-                theActionItem = utf8.GetString(testSerializedBytes);
+                int actionItemSize = (int)actionItem_size.ToUInt64();
+                byte[] actionItemBytes = new byte[actionItemSize];
+                Marshal.Copy(actionItem, actionItemBytes, 0, actionItemSize);
+                theActionItem = utf8.GetString(actionItemBytes);
             }
             return HandleActionItem(theDomain, theActionItem);
 
