@@ -3,8 +3,6 @@ using System.IO;
 using System.Collections.Generic;
 using IxsaLin.ValdedorSDK;
 
-using Where = System.Environment.SpecialFolder;
-
 using Rhino.Geometry;
 using Rhino.Display;
 using Rhino.Commands;
@@ -45,8 +43,8 @@ namespace IxsaLin
         {
             SetPluginName(pluginDomain);
             SetWillHandleScreenshots();
-            byte[] menuString = Properties.Resources.rhino_menu;
-            String resultString = System.Text.Encoding.UTF8.GetString(menuString);
+            byte[] menuData = Properties.Resources.rhino_menu;
+            String resultString = System.Text.Encoding.UTF8.GetString(menuData);
             RegisterMenuJSON(resultString);
             DeliverDefaultActionItemSet("Rhino 5 Basic", "Default Rhino 5 menu", CreateDefaultMenuString(), pluginDomain);
             SendDefaultItemList();
@@ -113,14 +111,14 @@ namespace IxsaLin
 
         public void PostCommandExec(object sender, CommandEventArgs args)
         {
-            int mostRecentCommandIndex = Command.GetMostRecentCommands().GetLength(0) - 1;
+            int mostRecentCommandIndex = Command.GetMostRecentCommands().Length - 1;
             if (mostRecentCommandIndex < 0)
             {
                 return;// No recent commands, so skip this command
             }
 
-            String title = ((MostRecentCommandDescription)Command.GetMostRecentCommands().GetValue(mostRecentCommandIndex)).DisplayString;
-            String actionCode = ((MostRecentCommandDescription)Command.GetMostRecentCommands().GetValue(mostRecentCommandIndex)).Macro;
+            String title = Command.GetMostRecentCommands()[mostRecentCommandIndex].DisplayString;
+            String actionCode = Command.GetMostRecentCommands()[mostRecentCommandIndex].Macro;
 
             // Cancel if the user has repeated a command using Ctrl+Space
             if (title == lastCommandName)
@@ -188,7 +186,7 @@ namespace IxsaLin
             // Calculate the amount the camera location needs to be altered
             // to scale in response to Handle3D.
             double zoom_scale = zoom_scale_input;
-            zoom_scale = ((double)Math.Abs(zoom_scale) / 10000000) - 1;
+            zoom_scale = (Math.Abs(zoom_scale) / 10000000) - 1;
             if (Math.Abs(zoom_scale) > 0.1)
             {
                 zoom_scale = 0.1 * zoom_scale / Math.Abs(zoom_scale);
